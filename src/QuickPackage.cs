@@ -17,7 +17,7 @@ internal static class QuickPackage {
     }
 
     internal static string Resolve(CancellationToken token, Action<long> progress) {
-        const string hash = "b51812473575ad34d7b26ad38dae81038c58148e03cd8484ef4a242a4eb23091"; const long size = 27934016L;
+        const string hash = "5aa88ce3b3ba8d19c582c30618deaa88b5aeeb163bb831803e28dcc93c9e734c"; const long size = 4608L;
         // Each hash gets its own cache folder, so engines of different versions never overwrite
         // one another.
         var file = VerifiedCache.Ensure(Path.Combine(CacheRoot(), hash), hash, size, delegate(Stream output, CancellationToken cancel) {

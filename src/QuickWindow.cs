@@ -58,7 +58,7 @@ internal sealed class QuickWindow : Form
         header.Controls.Add(new Label { Text = BrandInfo.Subtitle, ForeColor = Color.White, Location = new Point(24, 45), AutoSize = true });
         Controls.Add(header);
 
-        string message = string.IsNullOrEmpty(ReleaseConfig.BakedSha256)
+        string message = string.IsNullOrEmpty(ReleaseConfig.Hash)
             ? "Nenhum canal publicado. Execute scripts/publish-release.ps1 para publicar."
             : "Preparando o cliente de suporte…";
 

@@ -5,8 +5,8 @@ using System.Security.Cryptography;
 /// is accepted.
 /// </summary>
 internal static class ReleaseConfig {
-    internal const string Hash = "b51812473575ad34d7b26ad38dae81038c58148e03cd8484ef4a242a4eb23091";
-    internal const long Size = 27934016L;
+    internal const string Hash = "5aa88ce3b3ba8d19c582c30618deaa88b5aeeb163bb831803e28dcc93c9e734c";
+    internal const long Size = 4608L;
     internal const string Url = "https://downloads.example/remoto/Generico-Cliente-Leve.exe";
     internal const string Channel = "";
 
