@@ -97,10 +97,12 @@ internal sealed class QuickWindow : Form
         };
         Controls.Add(cancel);
 
-        // Shown fires once; setting initialShowDone first lets the later Hide and Show calls reach
+        // Shown is handled once (a tray start raises it itself, and the first real Show raises it
+        // again); setting initialShowDone first lets the later Hide and Show calls reach
         // SetVisibleCore unchanged.
         Shown += async delegate
         {
+            if (initialShowDone) return;
             initialShowDone = true;
             if (startInTray)
             {
@@ -124,7 +126,8 @@ internal sealed class QuickWindow : Form
 
     /// <summary>
     /// In tray mode the form must stay hidden until Shown has fired once, but its handle is still
-    /// created so BeginInvoke from Progress and the Shown event keep working.
+    /// created so BeginInvoke from Progress works, and Shown is raised from here, since a form
+    /// that never becomes visible raises no Shown of its own.
     /// </summary>
     protected override void SetVisibleCore(bool value)
     {
@@ -133,7 +136,7 @@ internal sealed class QuickWindow : Form
             value = false;
             // Without a handle, Progress would drop every update because it checks
             // IsHandleCreated.
-            if (!IsHandleCreated) CreateHandle();
+            if (!IsHandleCreated) { CreateHandle(); BeginInvoke(new Action(() => OnShown(EventArgs.Empty))); }
         }
         base.SetVisibleCore(value);
     }
