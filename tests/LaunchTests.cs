@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -23,10 +22,19 @@ public class LaunchTests : IDisposable
 
     int Run(string arguments, out string output, string channelVariable = null)
     {
-        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = dir };
-        start.EnvironmentVariables["PRIVEDOR_QUICK_CACHE"] = Cache;
-        start.EnvironmentVariables.Remove("PRIVEDOR_SUPPORT_CHANNEL");
-        if (channelVariable != null) start.EnvironmentVariables["PRIVEDOR_SUPPORT_CHANNEL"] = channelVariable;
+        return Launch(exe, arguments, out output, start =>
+        {
+            start.EnvironmentVariables["PRIVEDOR_QUICK_CACHE"] = Cache;
+            start.EnvironmentVariables.Remove("PRIVEDOR_SUPPORT_CHANNEL");
+            if (channelVariable != null) start.EnvironmentVariables["PRIVEDOR_SUPPORT_CHANNEL"] = channelVariable;
+        });
+    }
+
+    /// <summary>Runs mono with the launcher and its standard input closed, so the support program it starts ends at once.</summary>
+    internal static int Launch(string exe, string arguments, out string output, Action<ProcessStartInfo> environment)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path.GetDirectoryName(exe) };
+        environment(start);
         using (var process = Process.Start(start))
         {
             process.StandardInput.Close();
