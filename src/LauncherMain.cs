@@ -108,7 +108,7 @@ internal static class LauncherMain
 
         bool preview = false;
         bool tray = false;
-        bool demo = args.Length == 1 && args[0] == "--demo";
+        bool demo = Array.IndexOf(args, "--demo") >= 0;
         foreach (string a in args)
         {
             if (a == "--preview") preview = true;
