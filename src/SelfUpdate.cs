@@ -72,15 +72,16 @@ internal static class SelfUpdate {
     }
 
     /// <summary>
-    /// Arguments containing spaces or quotes are wrapped in quotes with inner quotes escaped, for
-    /// example a b becomes "a b".
+    /// Empty arguments and arguments containing spaces or quotes are wrapped in quotes, with inner
+    /// quotes escaped and the backslashes before them or before the closing quote doubled, for
+    /// example a b\ becomes "a b\\".
     /// </summary>
     private static string BuildArguments(string[] args) {
         StringBuilder sb = new StringBuilder();
         foreach (string arg in args) {
             if (sb.Length > 0) sb.Append(' ');
-            if (arg.IndexOfAny(new char[] { ' ', '"' }) >= 0) {
-                sb.Append('"').Append(arg.Replace("\"", "\\\"")).Append('"');
+            if (arg.Length == 0 || arg.IndexOfAny(new char[] { ' ', '"' }) >= 0) {
+                sb.Append('"').Append(Regex.Replace(Regex.Replace(arg, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1")).Append('"');
             } else {
                 sb.Append(arg);
             }
