@@ -304,6 +304,8 @@ internal sealed class QuickWindow : Form
                 start.WorkingDirectory = Path.GetDirectoryName(cached);
                 start.UseShellExecute = true;
                 start.Arguments = argument;
+                // The previous run's process, if any, has exited by now; its handle is released.
+                if (engineProcess != null) engineProcess.Dispose();
                 engineProcess = Process.Start(start);
                 if (engineProcess == null) throw new IOException("Não foi possível abrir o suporte.");
                 if (!fromTray)
