@@ -8,8 +8,8 @@ internal static class Autostart {
     /// This name is the value written under the Run key, so IsEnabled and SetEnabled must use the
     /// same one.
     /// </summary>
-    private static string AppName { get { return "Generico-Quick-Mini"; } }
-    private static string ConfigKey { get { return "Software\\AtendimentoRemoto\\Quick"; } }
+    private static string AppName { get { return BrandInfo.AppName; } }
+    private static string ConfigKey { get { return BrandInfo.RegistryKey; } }
 
     /// <summary>
     /// This marker only records that autostart was set up once, separately from whether the Run

@@ -248,11 +248,11 @@ internal sealed class QuickWindow : Form
             if (IsDisposed) return;
             string channel = Environment.GetEnvironmentVariable("PRIVEDOR_SUPPORT_CHANNEL");
             long size = ReleaseConfig.GetSizeForChannel(channel);
-            // When the channel has no known size the fixed fallback is used, so the division below
+            // When the channel has no known size the release size is used, so the division below
             // never divides by zero.
             if (size <= 0)
             {
-                size = 27934016L;
+                size = ReleaseConfig.Size;
             }
             // The percentage is capped at 100 in case more bytes arrive than expected; for example
             // 13,967,008 of 27,934,016 bytes shows 50.

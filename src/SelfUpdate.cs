@@ -22,7 +22,7 @@ internal static class SelfUpdate {
             // Clears the backup left by a previous successful update, which could not be deleted
             // while that copy was running.
             try { if (File.Exists(backup)) File.Delete(backup); } catch { }
-            string hashJson = FetchJson("https://updates.example/api/check-update?file=" + Uri.EscapeDataString(fileName));
+            string hashJson = FetchJson(ApiBase + "/api/check-update?file=" + Uri.EscapeDataString(fileName));
             if (hashJson == null) return;
             string expectedHash = ExtractJsonString(hashJson, "sha256");
             string downloadUrl = ExtractJsonString(hashJson, "url");
