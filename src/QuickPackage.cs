@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Threading;
-using System.Windows.Forms;
 
 internal static class QuickPackage {
     internal static string Name { get { return BrandInfo.PackageName; } }

@@ -149,7 +149,7 @@ internal sealed class QuickWindow : Form
         {
             ShowOrRestoreSuporte();
         });
-        showItem.Font = new System.Drawing.Font(showItem.Font, FontStyle.Bold);
+        showItem.Font = new Font(showItem.Font, FontStyle.Bold);
         trayMenu.Items.Add(showItem);
 
         // The tray item reads the stored state rather than its own check mark, so it flips
@@ -280,7 +280,7 @@ internal sealed class QuickWindow : Form
         {
             try
             {
-                string cached = await Task.Run(delegate { return QuickPackage.Resolve(cancellation.Token, new Action<long>(Progress)); });
+                string cached = await Task.Run(delegate { return QuickPackage.Resolve(cancellation.Token, Progress); });
 
                 // A cancel that arrives just as the download finishes still stops the launch here.
                 cancellation.Token.ThrowIfCancellationRequested();

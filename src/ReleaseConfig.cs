@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 /// <summary>
 /// Every channel lookup returns these same values, so the channel argument never changes which file
 /// is accepted.

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -15,10 +14,10 @@ internal static class SelfUpdate {
     /// </summary>
     internal static void TryApply(string[] args) {
         string currentExe = Application.ExecutablePath;
-        string fileName = System.IO.Path.GetFileName(currentExe);
-        string currentDir = System.IO.Path.GetDirectoryName(currentExe);
+        string fileName = Path.GetFileName(currentExe);
+        string currentDir = Path.GetDirectoryName(currentExe);
         try {
-            string backup = System.IO.Path.Combine(currentDir, fileName + ".previous");
+            string backup = Path.Combine(currentDir, fileName + ".previous");
             // Clears the backup left by a previous successful update, which could not be deleted
             // while that copy was running.
             try { if (File.Exists(backup)) File.Delete(backup); } catch { }
@@ -34,7 +33,7 @@ internal static class SelfUpdate {
             // Stops when the running file already matches the published hash, which also keeps the
             // update from repeating after restart.
             if (VerifiedCache.Hash(currentExe).Equals(expectedHash, StringComparison.OrdinalIgnoreCase)) return;
-            var staged = System.IO.Path.Combine(currentDir, fileName + ".update");
+            var staged = Path.Combine(currentDir, fileName + ".update");
             try { if (File.Exists(staged)) File.Delete(staged); } catch { }
             using (FileStream output = new FileStream(staged, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 VerifiedCache.Download(new Uri(downloadUrl), output, size, System.Threading.CancellationToken.None, null);
@@ -68,7 +67,7 @@ internal static class SelfUpdate {
     }
 
     private static void LogUpdateError(string directory, string fileName, string kind) {
-        try { File.AppendAllText(System.IO.Path.Combine(directory, fileName + ".update-error.log"), DateTime.UtcNow.ToString("o") + " self-update failed: " + kind + "\r\n"); } catch { }
+        try { File.AppendAllText(Path.Combine(directory, fileName + ".update-error.log"), DateTime.UtcNow.ToString("o") + " self-update failed: " + kind + "\r\n"); } catch { }
     }
 
     /// <summary>
@@ -92,9 +91,9 @@ internal static class SelfUpdate {
     private static string FetchJson(string url) {
         try {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            var req = (System.Net.HttpWebRequest)WebRequest.Create(url);
+            var req = (HttpWebRequest)WebRequest.Create(url);
             req.AllowAutoRedirect = false; req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "PRIVEDOR-Quick-Mini/0.1-test";
-            using (HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse()) {
+            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
                 if (resp.StatusCode != HttpStatusCode.OK) return null;
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) {
                     StringBuilder sb = new StringBuilder();
