@@ -27,10 +27,10 @@ internal static class LauncherMain
 
         if (string.IsNullOrEmpty(baked))
         {
-            string envC = Environment.GetEnvironmentVariable("PRIVEDOR_SUPPORT_CHANNEL");
-            if (!string.IsNullOrEmpty(envC))
+            string envChannel = Environment.GetEnvironmentVariable("PRIVEDOR_SUPPORT_CHANNEL");
+            if (!string.IsNullOrEmpty(envChannel))
             {
-                baked = envC.Trim().PadLeft(2, '0');
+                baked = envChannel.Trim().PadLeft(2, '0');
             }
         }
 
@@ -59,8 +59,8 @@ internal static class LauncherMain
                 // Looks for channels 01 to 06 in order and takes the first file that exists.
                 for (int c = 1; c <= 6; c++)
                 {
-                    string n = Path.Combine(baseDir, string.Format("PRIVEDOR-Cliente-Leve-{0:D2}.exe", c));
-                    if (File.Exists(n))
+                    string candidate = Path.Combine(baseDir, string.Format("PRIVEDOR-Cliente-Leve-{0:D2}.exe", c));
+                    if (File.Exists(candidate))
                     {
                         baked = string.Format("{0:D2}", c);
                         break;
